@@ -47,7 +47,7 @@ namespace AppServer
             }
         }
 
-        static string Tabla(string ProviderName) => "\"" + ProviderName.Replace("\"", "\"\"") + "\"";
+        static string Identificador(string nombre) => "\"" + nombre.Replace("\"", "\"\"") + "\"";
 
         public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
@@ -91,7 +91,7 @@ namespace AppServer
         {
             ExigeLogin();
             object[] filas = CommandText == ""
-                ? Consultar("select * from " + Tabla(ProviderName), new object[0], Count)
+                ? Consultar("select * from " + Identificador(ProviderName), new object[0], Count)
                 : Consultar(CommandText, Params, Count);
             RecsOut = filas.Length;
             return filas;
@@ -103,7 +103,7 @@ namespace AppServer
             var rechazadas = new List<object>();
             foreach (object[] fila in (object[])Delta)
             {
-                try { Consultar("insert into " + Tabla(ProviderName) + " values (" + string.Join(", ", fila.Select((v, i) => "?" + (i + 1))) + ")", fila); }
+                try { Consultar("insert into " + Identificador(ProviderName) + " values (" + string.Join(", ", fila.Select((v, i) => "?" + (i + 1))) + ")", fila); }
                 catch (SqliteException) { rechazadas.Add(fila); }
             }
             ErrorCount = rechazadas.Count;
@@ -126,7 +126,7 @@ namespace AppServer
         {
             ExigeLogin();
             object columna = ((object[])Consultar("select name from pragma_table_info(?1) where cid = 0", new object[] { ProviderName })[0])[0];
-            return Consultar("select * from " + Tabla(ProviderName) + " where " + Tabla((string)columna) + " = ?1", new[] { Row }).FirstOrDefault();
+            return Consultar("select * from " + Identificador(ProviderName) + " where " + Identificador((string)columna) + " = ?1", new[] { Row }).FirstOrDefault();
         }
 
         public object AS_DataRequest(string ProviderName, object[] Data)

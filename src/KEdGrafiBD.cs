@@ -77,7 +77,8 @@ namespace KEdGrafiBD
             }
             catch (FaultException ex) { throw new System.Runtime.InteropServices.COMException(ex.Message); }
             catch (CommunicationException) { InicializaServer(); object oReturn = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData); return oReturn == null ? DBNull.Value : oReturn; }
-            catch (TimeoutException) { InicializaServer(); object oReturn = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData); return oReturn == null ? DBNull.Value : oReturn; }
+            // A timed-out reply may follow updates the server has applied, so they are not sent again.
+            catch (TimeoutException ex) { throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message); }
             catch (Exception ex) { throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message); }
         }
 
@@ -319,14 +320,8 @@ namespace KEdGrafiBD
                 pDataOUT = pDataOUTRemote;
                 return iRetorno;
             }
-            catch (TimeoutException) {
-                InicializaServer();
-                object[] pDataINRemote = (object[])pDataIN;
-                object[] pDataOUTRemote;
-                int iRetorno = com.EjecutarSQL(pDataINRemote, out pDataOUTRemote, out pStError);
-                pDataOUT = pDataOUTRemote;
-                return iRetorno;
-            }
+            // A timed-out statement may have run on the server, so it is not executed again.
+            catch (TimeoutException ex) { throw new COMException(ex.GetType().FullName + "  " + Message); }
             catch (Exception ex) { throw new COMException(ex.GetType().FullName + "  " + ex.Message); }
 
         }

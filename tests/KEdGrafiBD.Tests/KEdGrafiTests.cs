@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AppServer;
 using Xunit;
 
@@ -39,6 +41,16 @@ namespace KEdGrafiBD.Tests
             Assert.Equal("", error);
         }
 
+        /// <summary>
+        /// Shortens the session's operation timeout to half a second and returns a query that outlasts it.
+        /// </summary>
+        string TimeoutAndSlowQuery()
+        {
+            object com = typeof(KEdGrafi).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kedgrafi);
+            ((IContextChannel)com).OperationTimeout = TimeSpan.FromSeconds(0.5);
+            return "with recursive c(x) as (select 1 union all select x + 1 from c where x < 20000000) select count(*) from c";
+        }
+
         #region Jobs
         [Fact]
         public void ProgramLogin_ReturnsTheServersResult()
@@ -62,6 +74,12 @@ namespace KEdGrafiBD.Tests
 
             Assert.Equal(1, kedgrafi.EjecutarSQL(new object[] { "selec nada" }, out _, out string error));
             Assert.Contains("syntax error", error);
+
+            // A statement whose reply times out has run on the server, so it is not sent again.
+            COMException timeout = Assert.Throws<COMException>(() => kedgrafi.EjecutarSQL(new object[] { "insert into sql_t (id) " + TimeoutAndSlowQuery() }, out _, out _));
+            Assert.Contains("El tiempo de inactividad", timeout.Message);
+            Assert.Equal(0, kedgrafi.EjecutarSQL(new object[] { "select count(*) from sql_t" }, out rows, out _));
+            Assert.Equal(new object[] { new object[] { 3L } }, (object[])rows);
         }
 
         [Fact]
@@ -79,6 +97,13 @@ namespace KEdGrafiBD.Tests
             object records = kedgrafi.AS_GetRecords("upd_t", 2, out int recsOut, 0, null, ref parameters, ref owner);
             Assert.Equal(new object[] { new object[] { 1L, "uno" }, new object[] { 2L, "dos" } }, (object[])records);
             Assert.Equal(2, recsOut);
+
+            // Updates whose reply times out were applied on the server, so they are not sent again.
+            Sql("create view upd_lento as " + TimeoutAndSlowQuery());
+            Sql("create trigger upd_tr after insert on upd_t begin select * from upd_lento; end");
+            COMException timeout = Assert.Throws<COMException>(() => kedgrafi.AS_ApplyUpdates("upd_t", new object[] { new object[] { 4, "cuatro" } }, -1, out _, ref owner));
+            Assert.Contains("El tiempo de inactividad", timeout.Message);
+            Assert.Equal(4, ((object[])kedgrafi.AS_GetRecords("upd_t", -1, out _, 0, null, ref parameters, ref owner)).Length);
         }
 
         [Fact]

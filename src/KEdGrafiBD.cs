@@ -176,8 +176,8 @@ namespace KEdGrafiBD
             // These values are kept so InicializaServer can rebuild the channel after a failure.
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call makes a new channel, and the one it replaces is not closed here; only the
-            // current channel is disposed later.
+            // Each call makes a new channel; the one it replaces, often faulted, is aborted.
+            if (com != null) ((IClientChannel)com).Abort();
             var w = new ServiceWrapper<KEdGrafiBD.ServiceReference.IKEdGrafiWCF>(valueA, valueB);
             KEdGrafiBD.ServiceReference.IKEdGrafiWCF channel = w.Channel;
             com = channel;

@@ -9,7 +9,7 @@ namespace KEdGrafiBD
     [ComVisible(true)]
     public interface IKEdGrafi
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -45,8 +45,8 @@ namespace KEdGrafiBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
         #endregion
 
         #region Metodos Midas
@@ -58,7 +58,7 @@ namespace KEdGrafiBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin returns 0 when the transport fails, so only a server-reported result of
             // 1 raises here; a failed reconnect leaves the new channel in place and the retry that
             // follows fails on its own.
@@ -171,14 +171,14 @@ namespace KEdGrafiBD
         }
         #endregion
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
             // These values are kept so InicializaServer can rebuild the channel after a failure.
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             // Each call makes a new channel; the one it replaces, often faulted, is aborted.
             if (com != null) ((IClientChannel)com).Abort();
-            var w = new ServiceWrapper<KEdGrafiBD.ServiceReference.IKEdGrafiWCF>(valueA, valueB);
+            var w = new ServiceWrapper<KEdGrafiBD.ServiceReference.IKEdGrafiWCF>(host, port);
             KEdGrafiBD.ServiceReference.IKEdGrafiWCF channel = w.Channel;
             com = channel;
 

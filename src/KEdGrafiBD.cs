@@ -178,9 +178,7 @@ namespace KEdGrafiBD
             g_port = port;
             // Each call makes a new channel; the one it replaces, often faulted, is aborted.
             if (com != null) ((IClientChannel)com).Abort();
-            var w = new ServiceWrapper<KEdGrafiBD.ServiceReference.IKEdGrafiWCF>(host, port);
-            KEdGrafiBD.ServiceReference.IKEdGrafiWCF channel = w.Channel;
-            com = channel;
+            com = new ServiceWrapper<ServiceReference.IKEdGrafiWCF>(host, port).Channel;
 
         }
 
@@ -229,8 +227,7 @@ namespace KEdGrafiBD
         {
             try
             {
-                DateTime Retorno = com.BuscarFechaServidor();
-                return Retorno;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex) { throw new System.Runtime.InteropServices.COMException(ex.Message); }
             catch (CommunicationException ex) { throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message); }
@@ -273,8 +270,7 @@ namespace KEdGrafiBD
             try
             {
                 object[] pDataINRemote = (object[])pDataIN;
-                int iRetorno = com.GenerarRMT(pDataINRemote);
-                return iRetorno;
+                return com.GenerarRMT(pDataINRemote);
             }
             catch (FaultException ex) { throw new System.Runtime.InteropServices.COMException(ex.Message); }
             catch (CommunicationException ex) { throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message); }
